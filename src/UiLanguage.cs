@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace Timeserver.App;
+
+/// <summary>
+/// The languages the user interface can display.
+/// </summary>
+internal enum UiLanguage
+{
+    German,
+    English
+}
