@@ -68,10 +68,10 @@ internal sealed partial class MainForm : Form
             var menu = BuildMenu();
             Controls.Add(menu);
             MainMenuStrip = menu;
-            // BringToFront keeps the new strip at the top of the z-order; a freshly added control
-            // would otherwise be docked after the other docked controls and could end up below
-            // them.
-            menu.BringToFront();
+            // Docking runs from the back of the z-order to the front, so SendToBack keeps the new
+            // strip docked first, above the filled layout; at the front it would be docked after
+            // the fill and cover its top.
+            menu.SendToBack();
         }
         UpdateTrayTexts();
         // The caption uses the largest attempt count among the rows; with no rows it falls back to

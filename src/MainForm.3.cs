@@ -304,7 +304,7 @@ internal sealed partial class MainForm : Form
                 }
                 completed += list.Length;
                 _grid.Refresh();
-                UpdateMeasurementCaption(attempt);
+                UpdateMeasurementCaption(attempt, false);
                 UpdateBestServer();
                 var percent = (int)Math.Round(completed * 100d / total);
                 // The remaining time comes from the planned finish rather than from the rounds
@@ -319,14 +319,14 @@ internal sealed partial class MainForm : Form
             {
                 row.CompleteMeasurements();
             }
-            SaveRun(list, startedAt, false);
+            SaveRun(list, startedAt, false, false);
             var eligibleCount = list.Count(row => row.IsEligibleFor(_checkCount));
             // At least 80 % of the checks must be answered, rounded up, and never fewer than one.
             // For example, 10 checks need 8 answers and 3 checks need 3.
             var minimumCount = Math.Max(1, (int)Math.Ceiling(_checkCount * 0.8));
             UpdateStatus(T($"Messung abgeschlossen: {eligibleCount} von {list.Length} Servern mit mindestens {minimumCount} von {_checkCount} Antworten zuverlässig.",
                 $"Test completed: {eligibleCount} of {list.Length} servers reliable with at least {minimumCount} of {_checkCount} responses."));
-            UpdateMeasurementCaption(_checkCount);
+            UpdateMeasurementCaption(_checkCount, false);
             UpdateBestServer();
             RefreshVisuals();
             finished = true;
@@ -337,7 +337,7 @@ internal sealed partial class MainForm : Form
             {
                 row.CompleteMeasurements();
             }
-            SaveRun(list, startedAt, true);
+            SaveRun(list, startedAt, true, false);
             UpdateStatus(T($"Prüfung nach {list.Select(row => row.Attempts).DefaultIfEmpty(0).Max()} Messrunden abgebrochen.",
                 $"Test cancelled after {list.Select(row => row.Attempts).DefaultIfEmpty(0).Max()} test rounds."));
             RefreshVisuals();

@@ -244,7 +244,7 @@ internal sealed partial class MainForm : Form
         // The monitoring snapshot is saved before the tokens are cancelled, so the final state is
         // written while monitoring is still recorded as active.
         if (_monitorCancellation != null)
-            SaveMonitorSnapshot(final: true);
+            SaveMonitorSnapshot(cancelled: true);
         _checkCancellation?.Cancel();
         _continuousCancellation?.Cancel();
         _monitorCancellation?.Cancel();

@@ -48,10 +48,13 @@ public sealed class UpdateService
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("Windows-Zeitserver", CurrentVersion));
             // The request URL carries this installation's identity.
-            using var response = await client.GetAsync(InstallationIdentity.AppendToUpdateUrl(ManifestUrl, InstallationIdentity.Get()), cancellationToken).ConfigureAwait(false);
+            // TIMESERVER_UPDATE_MANIFEST_URL points the check at another manifest, such as the local
+            // replacement in stubs/.
+            var manifestUrl = Environment.GetEnvironmentVariable("TIMESERVER_UPDATE_MANIFEST_URL") is { Length: > 0 } configured ? configured : ManifestUrl;
+            using var response = await client.GetAsync(InstallationIdentity.AppendToUpdateUrl(manifestUrl, InstallationIdentity.Get()), cancellationToken).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
 
-            await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+            using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
             var manifest = await JsonSerializer.DeserializeAsync<UpdateManifest>(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
             if (manifest == null || string.IsNullOrWhiteSpace(manifest.Version))
                 throw new InvalidDataException("The update manifest contains no version.");

@@ -12,12 +12,12 @@ public sealed class StorageLayoutTests
     {
         // Without a developer checkout, a stored registry path wins over the Documents default.
         var selected = StorageLayout.SelectDefaultDirectory(
-            configured: @"R:\WindowsZeitserver",
+            configured: Rooted("R", "WindowsZeitserver"),
             developerProjectExists: false,
-            developerProject: @"E:\codex\timeserver",
-            documentsDirectory: @"C:\Users\Test\Documents");
+            developerProject: Rooted("codex", "timeserver"),
+            documentsDirectory: Rooted("Users", "Test", "Documents"));
 
-        Assert.Equal(@"R:\WindowsZeitserver", selected);
+        Assert.Equal(Rooted("R", "WindowsZeitserver"), selected);
     }
 
     [Fact]
@@ -27,12 +27,12 @@ public sealed class StorageLayoutTests
         // An existing developer checkout overrides even a configured path. The data folder then
         // becomes "work\WindowsZeitserver" below the checkout.
         var selected = StorageLayout.SelectDefaultDirectory(
-            configured: @"R:\WindowsZeitserver",
+            configured: Rooted("R", "WindowsZeitserver"),
             developerProjectExists: true,
-            developerProject: @"E:\codex\timeserver",
-            documentsDirectory: @"C:\Users\Test\Documents");
+            developerProject: Rooted("codex", "timeserver"),
+            documentsDirectory: Rooted("Users", "Test", "Documents"));
 
-        Assert.Equal(@"E:\codex\timeserver\work\WindowsZeitserver", selected);
+        Assert.Equal(Rooted("codex", "timeserver", "work", "WindowsZeitserver"), selected);
     }
 
     [Fact]
@@ -53,6 +53,7 @@ public sealed class StorageLayoutTests
             WriteFile(Path.Combine(identity, "Config", "Settings.xml"), "settings");
             WriteFile(Path.Combine(identity, "Outputs", "201", "Daten", "tageswerte.csv"), "daily");
 
+            SetWholeSecondTimes(identity);
             // A backup root is passed, so this run also goes through the verified backup step
             // before anything is deleted.
             StorageLayout.MigrateLegacyData(identity, data, backup);
@@ -88,6 +89,7 @@ public sealed class StorageLayoutTests
             WriteFile(Path.Combine(source, "Protocol", "201.txt"), "first protocol line");
             WriteFile(Path.Combine(source, "Config", "Settings.xml"), "settings");
 
+            SetWholeSecondTimes(source);
             StorageLayout.BackupDirectoryVerified(source, destination);
 
             Assert.Equal("first protocol line", File.ReadAllText(Path.Combine(source, "Protocol", "201.txt")));
@@ -102,6 +104,27 @@ public sealed class StorageLayoutTests
             if (Directory.Exists(root))
                 Directory.Delete(root, recursive: true);
         }
+    }
+
+    /// <summary>
+    /// An absolute path on the running system's root, e.g. "C:\\R\\WindowsZeitserver" on Windows and
+    /// "/R/WindowsZeitserver" on Linux.
+    /// </summary>
+    private static string Rooted(params string[] parts)
+        => Path.Combine([Path.GetPathRoot(Path.GetTempPath())!, .. parts]);
+
+    /// <summary>
+    /// Gives every file and folder of the tree, root included, one whole-second last-write time.
+    /// Mono cannot set creation times and writes last-write times to the microsecond, so freshly
+    /// written files would otherwise never match their copies.
+    /// </summary>
+    private static void SetWholeSecondTimes(string root)
+    {
+        var time = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+            File.SetLastWriteTimeUtc(file, time);
+        foreach (var directory in Directory.EnumerateDirectories(root, "*", SearchOption.AllDirectories).Append(root))
+            Directory.SetLastWriteTimeUtc(directory, time);
     }
 
     /// <summary>
