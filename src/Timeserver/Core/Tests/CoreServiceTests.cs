@@ -12,7 +12,6 @@ public sealed class CoreServiceTests
 {
     internal const string ServersPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\DateTime\Servers";
     internal const string ParametersPath = @"SYSTEM\CurrentControlSet\Services\W32Time\Parameters";
-    private const string ManifestVariable = "TIMESERVER_UPDATE_MANIFEST_URL";
 
     [Fact]
     public async Task NtpProbeMeasuresLocalServerAndOnlyCallerCancellationThrows()
@@ -126,41 +125,18 @@ public sealed class CoreServiceTests
     [Fact]
     public async Task UpdateCheckReadsManifestAndSendsInstallationId()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
-        free.Stop();
-        var previous = Environment.GetEnvironmentVariable(ManifestVariable);
-        using var listener = new HttpListener { Prefixes = { url } };
         var body = "";
         string? installationId = null;
+        using var server = WindowHarness.ServeManifest(() => body, id => installationId = id);
         Task<UpdateCheckResult> Check(string json) { body = json; return new UpdateService().CheckAsync(); }
-        try
-        {
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    var context = await listener.GetContextAsync();
-                    installationId = context.Request.QueryString["installation_id"];
-                    context.Response.Close(Encoding.UTF8.GetBytes(body), willBlock: true);
-                }
-            });
-            Environment.SetEnvironmentVariable(ManifestVariable, url + "version.json");
 
-            var newer = await Check("""{"version":"2.0.0","mandatory_after_days":30}""");
-            Assert.True(newer is { Success: true, UpdateAvailable: true, GraceDays: 30 }, newer.ToString());
-            Assert.True(Guid.TryParse(installationId, out _), installationId);
-            var same = await Check("""{"version":"1.9.2"}""");
-            Assert.True(same is { Success: true, UpdateAvailable: false }, same.ToString());
-            var broken = await Check("""{"version": """);
-            Assert.True(broken is { Success: false, Error.Length: > 0 }, broken.ToString());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(ManifestVariable, previous);
-        }
+        var newer = await Check("""{"version":"2.0.0","mandatory_after_days":30}""");
+        Assert.True(newer is { Success: true, UpdateAvailable: true, GraceDays: 30 }, newer.ToString());
+        Assert.True(Guid.TryParse(installationId, out _), installationId);
+        var same = await Check("""{"version":"1.9.2"}""");
+        Assert.True(same is { Success: true, UpdateAvailable: false }, same.ToString());
+        var broken = await Check("""{"version": """);
+        Assert.True(broken is { Success: false, Error.Length: > 0 }, broken.ToString());
     }
 
     [Fact]

@@ -134,12 +134,51 @@ internal sealed class WindowHarness : IDisposable
         if (waitWhileBusy) PumpUntil(() => !Busy, 120);
     }
 
+    /// <summary>Raises a protected On… event method of a control, as Windows Forms does for input.</summary>
+    public static void Raise(Control control, string method, EventArgs arguments)
+        => control.GetType().GetMethods(Members).First(candidate => candidate.Name == method && candidate.GetParameters().Length == 1).Invoke(control, [arguments]);
+
+    /// <summary>
+    /// Serves the given manifest text on a free loopback port and points the update check at it
+    /// until disposed; the last request's installation_id is kept.
+    /// </summary>
+    public static IDisposable ServeManifest(Func<string> body, Action<string?>? installationId = null)
+    {
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        var listener = new System.Net.HttpListener { Prefixes = { url } };
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                installationId?.Invoke(context.Request.QueryString["installation_id"]);
+                context.Response.Close(System.Text.Encoding.UTF8.GetBytes(body()), willBlock: true);
+            }
+        });
+        var previous = Environment.GetEnvironmentVariable(ManifestVariable);
+        Environment.SetEnvironmentVariable(ManifestVariable, url + "version.json");
+        return new Stop(() => { listener.Close(); Environment.SetEnvironmentVariable(ManifestVariable, previous); });
+    }
+
+    private const string ManifestVariable = "TIMESERVER_UPDATE_MANIFEST_URL";
+
+    private sealed class Stop(Action stop) : IDisposable { public void Dispose() => stop(); }
+
     public IEnumerable<object> Rows => Get<System.Collections.IEnumerable>("_rows").Cast<object>();
 
     public object Row(string server) => Rows.Single(row => Value<string>(row, "Server") == server);
 
+    /// <summary>A property or field of the object, private fields of base classes included.</summary>
     public static T Value<T>(object target, string member)
-        => (T)(target.GetType().GetProperty(member, Members)?.GetValue(target) ?? target.GetType().GetField(member, Members)!.GetValue(target))!;
+    {
+        if (target.GetType().GetProperty(member, Members) is { } property) return (T)property.GetValue(target)!;
+        for (var type = target.GetType(); ; type = type.BaseType!)
+            if (type.GetField(member, Members) is { } field) return (T)field.GetValue(target)!;
+    }
 
     public static object? Invoke(object target, string method, params object?[] arguments)
         => target.GetType().GetMethods(Members).Single(candidate => candidate.Name == method && candidate.GetParameters().Length == arguments.Length).Invoke(target, arguments);
@@ -151,12 +190,17 @@ internal sealed class WindowHarness : IDisposable
         ToolStripMenuItem? item = null;
         foreach (var caption in path)
         {
-            item?.ShowDropDown();
             item = items.OfType<ToolStripMenuItem>().Single(candidate => candidate.Text == caption);
             items = item.DropDownItems;
         }
         return item!;
     }
+
+    /// <summary>An item of a context menu that is open now.</summary>
+    public static ToolStripMenuItem OpenMenuItem(string text)
+        => ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", Members)!.GetValue(null)!)
+            .Select(reference => reference.Target).OfType<ToolStripDropDown>().Where(menu => menu.Visible)
+            .SelectMany(menu => menu.Items.OfType<ToolStripMenuItem>()).Last(item => item.Text == text);
 
     public static TestRunArchive[] SavedRuns() => RunArchiveService.List().Select(summary => summary.Run).ToArray();
 

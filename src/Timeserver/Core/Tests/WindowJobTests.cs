@@ -149,6 +149,18 @@ public sealed class WindowJobTests
         });
     }
 
+    [Fact]
+    public void RowsAreReliableWithEightyPercentOfTheChecksRoundedUpAndAtLeastOne()
+    {
+        bool Eligible(int successes, int checks)
+        {
+            var row = Activator.CreateInstance(typeof(MainForm).GetNestedType("ServerRow", System.Reflection.BindingFlags.NonPublic)!, ["s", "x", false, "Standard-NTP", true, false])!;
+            Invoke(row, "Restore", new ArchivedServerRun(true, "s", "x", false, "Standard-NTP", Enumerable.Repeat<double?>(5, successes).Concat(Enumerable.Repeat<double?>(null, checks - successes)).ToArray(), 2, "-"));
+            return (bool)Invoke(row, "IsEligibleFor", checks)!;
+        }
+        Assert.Equal([true, false, true, false, true, false], new[] { Eligible(8, 10), Eligible(7, 10), Eligible(3, 3), Eligible(2, 3), Eligible(1, 1), Eligible(0, 1) });
+    }
+
     internal static TestRunArchive Archive(params (string Server, double?[] Samples)[] servers)
         => new(RunArchiveService.Schema, Guid.NewGuid().ToString("N"), DateTime.Now.AddMinutes(-5), DateTime.Now, false, false, servers.Max(server => server.Samples.Length), 60, "Germany (DE)",
             servers.Select(server => new ArchivedServerRun(true, server.Server, "Test", false, "Standard-NTP", server.Samples, 2, "2026-12-13 10:00:00.000")).ToArray());
