@@ -10,8 +10,8 @@ namespace Timeserver.Core.Tests;
 
 /// <summary>
 /// Runs a scenario on its own UI thread against the program's main window. The data folder is a
-/// fresh temporary one for the whole test run (the user's configured folder is restored at the
-/// end), modal dialogs are answered by a timer, and private members are reached by reflection.
+/// fresh temporary one for the whole test run (the user's configured folder stays configured),
+/// modal dialogs are answered by a timer, and private members are reached by reflection.
 /// </summary>
 internal sealed class WindowHarness : IDisposable
 {
@@ -224,7 +224,7 @@ internal sealed class WindowHarness : IDisposable
 
     /// <summary>Program.Main as the program starts; a window it opens becomes Window.</summary>
     public int Main(params string[] arguments)
-        => (int)typeof(MainForm).Assembly.GetType("Timeserver.App.Program")!.GetMethod("Main", Members)!.Invoke(null, [arguments])!;
+        => WithDataFolder(DataDirectory, () => (int)typeof(MainForm).Assembly.GetType("Timeserver.App.Program")!.GetMethod("Main", Members)!.Invoke(null, [arguments])!);
 
     private void AnswerDialogs()
     {
@@ -261,17 +261,30 @@ internal sealed class WindowHarness : IDisposable
     private static string CreateDataFolder()
     {
         var folder = Path.Combine(Path.GetTempPath(), "windows-zeitserver-window-tests", Guid.NewGuid().ToString("N"));
+        return WithDataFolder(folder, () =>
+        {
+            StorageLayout.Initialize(_ => throw new InvalidOperationException("The configured folder must be used."));
+            return folder;
+        });
+    }
+
+    /// <summary>
+    /// StorageLayout reads the data folder from HKCU while it initialises; the user's own value is
+    /// put back right afterwards.
+    /// </summary>
+    private static T WithDataFolder<T>(string folder, Func<T> action)
+    {
+        string? previous;
         using (var key = Registry.CurrentUser.CreateSubKey(LayoutKey))
         {
-            var previous = key.GetValue("DataDir") as string;
+            previous = key.GetValue("DataDir") as string;
             key.SetValue("DataDir", folder);
-            AppDomain.CurrentDomain.ProcessExit += (_, _) =>
-            {
-                using var restore = Registry.CurrentUser.CreateSubKey(LayoutKey);
-                if (previous is null) restore.DeleteValue("DataDir", false); else restore.SetValue("DataDir", previous);
-            };
         }
-        StorageLayout.Initialize(_ => throw new InvalidOperationException("The configured folder must be used."));
-        return folder;
+        try { return action(); }
+        finally
+        {
+            using var restore = Registry.CurrentUser.CreateSubKey(LayoutKey);
+            if (previous is null) restore.DeleteValue("DataDir", false); else restore.SetValue("DataDir", previous);
+        }
     }
 }
