@@ -29,9 +29,17 @@ namespace Microsoft.Web.WebView2.WinForms
 
     public class WebView2 : Control
     {
-        private readonly TextBox _text = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
+        private readonly TextBox _text = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
 
         public WebView2() => Controls.Add(_text);
+
+        // Mono gives a docked multiline box on a hidden tab page a single line's height, so the
+        // box is sized here instead.
+        protected override void OnLayout(LayoutEventArgs levent)
+        {
+            base.OnLayout(levent);
+            _text.Bounds = ClientRectangle;
+        }
 
         public CoreWebView2? CoreWebView2 { get; private set; }
 

@@ -22,7 +22,7 @@ public sealed class NtpClient
         {
             var address = IPAddress.TryParse(host, out var literal)
                 ? literal
-                : (await WithDeadline(Dns.GetHostAddressesAsync(host), deadline.Token)).FirstOrDefault();
+                : (await WithDeadline(Dns.GetHostAddressesAsync(host), deadline.Token).ConfigureAwait(false)).FirstOrDefault();
             if (address is null) return new NtpProbeResult(host, false, "Host unbekannt");
 
             using var udp = new UdpClient(address.AddressFamily);
@@ -33,9 +33,11 @@ public sealed class NtpClient
             request[0] = 0x23;
             var sentAt = DateTime.UtcNow;
             WriteTimestamp(request, 40, sentAt);
+            // The continuations do not wait for the caller's (window's) thread, so the stopwatch
+            // measures the network round trip only.
             var stopwatch = Stopwatch.StartNew();
-            await udp.SendAsync(request, request.Length);
-            var reply = (await WithDeadline(udp.ReceiveAsync(), deadline.Token)).Buffer;
+            await udp.SendAsync(request, request.Length).ConfigureAwait(false);
+            var reply = (await WithDeadline(udp.ReceiveAsync(), deadline.Token).ConfigureAwait(false)).Buffer;
             stopwatch.Stop();
 
             int mode = reply.Length >= 48 ? reply[0] & 0x7 : 0;
@@ -69,9 +71,9 @@ public sealed class NtpClient
     private static async Task<T> WithDeadline<T>(Task<T> task, CancellationToken token)
     {
         _ = task.ContinueWith(finished => finished.Exception, TaskContinuationOptions.OnlyOnFaulted);
-        await Task.WhenAny(task, Task.Delay(Timeout.Infinite, token));
+        await Task.WhenAny(task, Task.Delay(Timeout.Infinite, token)).ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
-        return await task;
+        return await task.ConfigureAwait(false);
     }
 
     private static void WriteTimestamp(byte[] buffer, int offset, DateTime utc)
