@@ -63,12 +63,9 @@ public sealed class CoreServiceTests
     [Fact]
     public async Task ApplyWritesNumberedListDefaultAndNtpServer()
     {
-        Action restoreServers = Snapshot(ServersPath), restoreParameters = Snapshot(ParametersPath);
-        try
+        using (EmptyTimeConfiguration())
         {
             var configuration = new WindowsTimeConfiguration();
-            SetValues(ServersPath);
-            SetValues(ParametersPath);
             var result = await configuration.ApplyAsync(["a.example", "b.example"], "b.example", german: false);
             Assert.True(result.Success, result.Details);
             Assert.Equal(["a.example:True", "b.example:True"], configuration.ReadConfiguredServers().Select(server => $"{server.Host}:{server.IsConfigured}"));
@@ -81,11 +78,6 @@ public sealed class CoreServiceTests
             Assert.True((await configuration.ApplyAsync(["a.example", "new.example"], "new.example", german: false)).Success);
             Assert.Equal(["(Standard)=4", "1=old.example", "3=a.example", "4=new.example"],
                 configuration.ReadRegistryEntries().Where(entry => entry.KeyPath.EndsWith(ServersPath)).Select(Text));
-        }
-        finally
-        {
-            restoreServers();
-            restoreParameters();
         }
 
         static string Text(RegistryEntry entry) => $"{entry.Name}={entry.Value}";
@@ -170,6 +162,15 @@ public sealed class CoreServiceTests
     private static ReportServerData Row(string server, params double?[] samples)
         => new(true, server, server, "-", "-", "OK", samples.Length, 0, null, null, null, null, "-", samples, "#336699");
 
+    /// <summary>Empties both keys of the Windows time configuration until disposed, then puts their values back.</summary>
+    internal static IDisposable EmptyTimeConfiguration()
+    {
+        Action restoreServers = Snapshot(ServersPath), restoreParameters = Snapshot(ParametersPath);
+        SetValues(ServersPath);
+        SetValues(ParametersPath);
+        return new WindowHarness.Disposable(() => { restoreServers(); restoreParameters(); });
+    }
+
     /// <summary>Replaces all values of the HKLM key, which is created if missing.</summary>
     private static void SetValues(string path, params (string Name, object Value, RegistryValueKind Kind)[] values)
     {
@@ -179,7 +180,7 @@ public sealed class CoreServiceTests
     }
 
     /// <summary>Returns an action that restores the key's values and deletes keys that did not exist.</summary>
-    internal static Action Snapshot(string path)
+    private static Action Snapshot(string path)
     {
         var parts = path.Split('\\');
         var missing = Enumerable.Range(1, parts.Length).Reverse().Select(count => string.Join(@"\", parts.Take(count)))

@@ -52,48 +52,30 @@ public sealed class ProgramTests
     [Fact]
     public void ApplyButtonRechecksTheSelectionAndWritesTheLowestMedianAsDefault()
     {
-        Action restoreServers = CoreServiceTests.Snapshot(CoreServiceTests.ServersPath), restoreParameters = CoreServiceTests.Snapshot(CoreServiceTests.ParametersPath);
-        try
+        Run(ui =>
         {
-            Run(ui =>
-            {
-                foreach (var row in ui.Rows) Invoke(row, "set_Use", Value<string>(row, "Server") is "127.0.0.1" or "time.windows.com");
-                ui.Click("_applyButton");
+            foreach (var row in ui.Rows) Invoke(row, "set_Use", Value<string>(row, "Server") is "127.0.0.1" or "time.windows.com");
+            ui.Click("_applyButton");
 
-                Assert.Contains("1 time servers applied; the default is 127.0.0.1", Assert.Single(ui.Messages));
-                Assert.Equal(["127.0.0.1", "time.windows.com"], SavedRuns()[0].Servers.Select(server => server.Server).OrderBy(server => server));
-                using var servers = Registry.LocalMachine.OpenSubKey(CoreServiceTests.ServersPath)!;
-                Assert.Equal("127.0.0.1", servers.GetValue(servers.GetValue("") as string));
-            });
-        }
-        finally
-        {
-            restoreServers();
-            restoreParameters();
-        }
+            Assert.Contains("1 time servers applied; the default is 127.0.0.1", Assert.Single(ui.Messages));
+            Assert.Equal(["127.0.0.1", "time.windows.com"], SavedRuns()[0].Servers.Select(server => server.Server).OrderBy(server => server));
+            using var servers = Registry.LocalMachine.OpenSubKey(CoreServiceTests.ServersPath)!;
+            Assert.Equal("127.0.0.1", servers.GetValue(servers.GetValue("") as string));
+        });
     }
 
     [Fact]
     public void ApplyArgumentWritesTheRequestedServersAndEndsWithZero()
     {
-        Action restoreServers = CoreServiceTests.Snapshot(CoreServiceTests.ServersPath), restoreParameters = CoreServiceTests.Snapshot(CoreServiceTests.ParametersPath);
-        try
+        Run(ui =>
         {
-            Run(ui =>
-            {
-                var request = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new Program.ApplyRequest(["127.0.0.1", "::1"], "::1", true))));
+            var request = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new Program.ApplyRequest(["127.0.0.1", "::1"], "::1", true))));
 
-                Assert.Equal(0, ui.Main("--apply", request));
+            Assert.Equal(0, ui.Main("--apply", request));
 
-                Assert.StartsWith("2 Zeitserver übernommen; Standard ist ::1", Assert.Single(ui.Messages));
-                using var parameters = Registry.LocalMachine.OpenSubKey(CoreServiceTests.ParametersPath)!;
-                Assert.Equal("::1,0x9 127.0.0.1,0xa", parameters.GetValue("NtpServer"));
-            }, open: false);
-        }
-        finally
-        {
-            restoreServers();
-            restoreParameters();
-        }
+            Assert.StartsWith("2 Zeitserver übernommen; Standard ist ::1", Assert.Single(ui.Messages));
+            using var parameters = Registry.LocalMachine.OpenSubKey(CoreServiceTests.ParametersPath)!;
+            Assert.Equal("::1,0x9 127.0.0.1,0xa", parameters.GetValue("NtpServer"));
+        }, open: false);
     }
 }

@@ -42,11 +42,13 @@ internal sealed class WindowHarness : IDisposable
     /// <summary>
     /// Writes fresh settings (two checks in one second, English, 127.0.0.1 as custom server, then
     /// the scenario's changes), empties Runs/ and runs the scenario on an STA thread; the window is
-    /// shown and its automatic first check has ended.
+    /// shown and its automatic first check has ended. The Windows time configuration is empty at
+    /// the start and put back at the end.
     /// </summary>
     public static void Run(Action<WindowHarness> scenario, Action<AppSettings>? configure = null, bool open = true)
     {
         _ = Data.Value;
+        using var registry = CoreServiceTests.EmptyTimeConfiguration();
         if (Directory.Exists(RunArchiveService.RunsDirectory)) Directory.Delete(RunArchiveService.RunsDirectory, true);
         var settings = new AppSettings { CheckCount = 2, TestPeriodSeconds = 1, Language = UiLanguage.English, CustomServers = ["127.0.0.1"], UpdateLastCheckDate = DateTime.Today.ToString("yyyy-MM-dd") };
         configure?.Invoke(settings);
@@ -161,12 +163,12 @@ internal sealed class WindowHarness : IDisposable
         });
         var previous = Environment.GetEnvironmentVariable(ManifestVariable);
         Environment.SetEnvironmentVariable(ManifestVariable, url + "version.json");
-        return new Stop(() => { listener.Close(); Environment.SetEnvironmentVariable(ManifestVariable, previous); });
+        return new Disposable(() => { listener.Close(); Environment.SetEnvironmentVariable(ManifestVariable, previous); });
     }
 
     private const string ManifestVariable = "TIMESERVER_UPDATE_MANIFEST_URL";
 
-    private sealed class Stop(Action stop) : IDisposable { public void Dispose() => stop(); }
+    internal sealed class Disposable(Action dispose) : IDisposable { public void Dispose() => dispose(); }
 
     public IEnumerable<object> Rows => Get<System.Collections.IEnumerable>("_rows").Cast<object>();
 
