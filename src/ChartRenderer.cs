@@ -160,7 +160,8 @@ internal static class ChartRenderer
         )
         {
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            graphics.Clear(Color.White);
+            // Only its own area is cleared: the series chart above it shares the graphics.
+            graphics.FillRectangle(Brushes.White, bounds);
             using var titleFont = new Font("Segoe UI Semibold", 10f);
             using var font = new Font("Segoe UI", 8f);
             using var text = new SolidBrush(Color.FromArgb(45, 55, 62));

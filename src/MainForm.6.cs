@@ -123,6 +123,8 @@ internal sealed partial class MainForm : Form
             _overallChart.Invalidate();
             _scaleButton.Text = _overallChart.Logarithmic ? "Linear" : T("Logarithmisch", "Logarithmic");
         };
+        // Mono's grid raises CellMouseEnter for data cells only, so header cells are found by hit test.
+        _grid.MouseMove += (_, e) => { if (_grid.HitTest(e.X, e.Y) is { Type: DataGridViewHitTestType.ColumnHeader } hit) ShowGraphHover(-1, hit.ColumnIndex); };
         _runSelector.SelectedIndexChanged += (_, _) => LoadSelectedRun();
         FormClosing += OnFormClosing;
         FormClosed += MainForm_FormClosed;
