@@ -11,8 +11,8 @@ public static class ExportService
     /// Both header arrays must keep the same length and order, because only this one sets how many
     /// base columns exist.
     /// </summary>
-    private static readonly string[] BaseHeaders = ["Nutzen","Zeitserver","Herkunft","Registry","Kompatibilität","Prüfstatus","Prüfungen","Antworten","Minimum","Median","Mittelwert","Maximum","Serverzeit (lokal)"];
-    private static readonly string[] EnglishBaseHeaders = ["Use","Time server","Source","Registry","Compatibility","Test status","Checks","Responses","Minimum","Median","Mean","Maximum","Server time (local)"];
+    internal static readonly string[] BaseHeaders = ["Nutzen","Zeitserver","Herkunft","Registry","Kompatibilität","Prüfstatus","Prüfungen","Antworten","Minimum","Median","Mittelwert","Maximum","Serverzeit (lokal)"];
+    internal static readonly string[] EnglishBaseHeaders = ["Use","Time server","Source","Registry","Compatibility","Test status","Checks","Responses","Minimum","Median","Mean","Maximum","Server time (local)"];
 
     /// <summary>
     /// Unknown formats get a catch-all filter here, but Write throws for them.

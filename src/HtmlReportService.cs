@@ -7,9 +7,6 @@ namespace Timeserver.App;
 /// <summary>Builds the self-contained HTML report and the combined SVG chart from the table rows.</summary>
 public static class HtmlReportService
 {
-    private static readonly string[] GermanHeaders = ["Nutzen", "Zeitserver", "Herkunft", "Registry", "Kompatibilität", "Prüfstatus", "Prüfungen", "Antworten", "Minimum", "Median", "Mittelwert", "Maximum", "Serverzeit (lokal)"];
-    private static readonly string[] EnglishHeaders = ["Use", "Time server", "Source", "Registry", "Compatibility", "Test status", "Checks", "Responses", "Minimum", "Median", "Mean", "Maximum", "Server time (local)"];
-
     public static string Build(ReportServerData[] data, string subtitle, bool german)
     {
         var title = german ? "Windows-Zeitserver" : "Windows Timeserver";
@@ -17,7 +14,7 @@ public static class HtmlReportService
         html.Append("<!DOCTYPE html>\n<html lang=\"").Append(german ? "de" : "en").Append("\">\n<head>\n<meta charset=\"utf-8\">\n<title>").Append(Encode(title)).Append("</title>\n");
         html.Append("<style>body{font-family:'Segoe UI',sans-serif;margin:24px;color:#2d373e}table{border-collapse:collapse;margin:16px 0}th,td{border:1px solid #c8d2da;padding:4px 8px;text-align:left}th{background:#eef2f5}td.number{text-align:right}</style>\n</head>\n<body>\n");
         html.Append("<h1>").Append(Encode(title)).Append("</h1>\n<p>").Append(Encode(subtitle)).Append("</p>\n<table>\n<thead><tr>");
-        foreach (var header in german ? GermanHeaders : EnglishHeaders) html.Append("<th>").Append(Encode(header)).Append("</th>");
+        foreach (var header in german ? ExportService.BaseHeaders : ExportService.EnglishBaseHeaders) html.Append("<th>").Append(Encode(header)).Append("</th>");
         html.Append("</tr></thead>\n<tbody>\n");
         foreach (var row in data)
         {

@@ -19,13 +19,14 @@ public static class InstallationIdentity
     /// </summary>
     public static string Get()
     {
-        var id = ReadFile() ?? ReadRegistry() ?? Guid.NewGuid().ToString("D");
-        if (ReadFile() != id)
+        var (fromFile, fromRegistry) = (ReadFile(), ReadRegistry());
+        var id = fromFile ?? fromRegistry ?? Guid.NewGuid().ToString("D");
+        if (fromFile != id)
         {
             Directory.CreateDirectory(StorageLayout.IdentityDirectory);
             File.WriteAllText(IdentityPath, id);
         }
-        if (ReadRegistry() != id)
+        if (fromRegistry != id)
         {
             using var key = Registry.CurrentUser.CreateSubKey(RegistryPath);
             key?.SetValue(RegistryValue, id, RegistryValueKind.String);

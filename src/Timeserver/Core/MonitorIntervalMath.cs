@@ -15,12 +15,18 @@ public static class MonitorIntervalMath
         var random = Random.Shared;
         return mode switch
         {
-            MonitorIntervalMode.Prime => Primes.Where(prime => prime != lastSeconds).ElementAt(random.Next(Primes.Count(prime => prime != lastSeconds))),
+            MonitorIntervalMode.Prime => OtherPrime(lastSeconds, random),
             MonitorIntervalMode.Fixed => Math.Max(1, baseSeconds),
             MonitorIntervalMode.RandomTenPercent => Vary(baseSeconds, 0.10, random),
             MonitorIntervalMode.RandomTwentyFivePercent => Vary(baseSeconds, 0.25, random),
             _ => random.Next(200, 401)
         };
+    }
+
+    private static int OtherPrime(int lastSeconds, Random random)
+    {
+        var candidates = Primes.Where(prime => prime != lastSeconds).ToArray();
+        return candidates[random.Next(candidates.Length)];
     }
 
     private static int Vary(int baseSeconds, double share, Random random)

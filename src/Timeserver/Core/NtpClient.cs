@@ -31,8 +31,7 @@ public sealed class NtpClient
             // originate timestamp and identifies the reply.
             var request = new byte[48];
             request[0] = 0x23;
-            var sentAt = DateTime.UtcNow;
-            WriteTimestamp(request, 40, sentAt);
+            WriteTimestamp(request, 40, DateTime.UtcNow);
             // The continuations do not wait for the caller's (window's) thread, so the stopwatch
             // measures the network round trip only.
             var stopwatch = Stopwatch.StartNew();
@@ -50,9 +49,10 @@ public sealed class NtpClient
                 return new NtpProbeResult(host, false, "Ungültige Antwort");
 
             // The round trip leaves out the time the server held the request (T3 - T2).
-            var held = (ReadTimestamp(reply, 40) - ReadTimestamp(reply, 32)).TotalMilliseconds;
+            var transmitted = ReadTimestamp(reply, 40);
+            var held = (transmitted - ReadTimestamp(reply, 32)).TotalMilliseconds;
             var roundTrip = Math.Max(0, stopwatch.Elapsed.TotalMilliseconds - Math.Max(0, held));
-            return new NtpProbeResult(host, true, "OK", roundTrip, ReadTimestamp(reply, 40), stratum);
+            return new NtpProbeResult(host, true, "OK", roundTrip, transmitted, stratum);
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {

@@ -79,8 +79,8 @@ public sealed class WindowsTimeConfiguration
 
             using var check = Registry.LocalMachine.OpenSubKey(ServersPath);
             var written = check?.GetValue("") as string;
-            var details = Text($"Serverliste: {string.Join(", ", numbered.Select(server => $"{server.Number} = {server.Host}"))}\nNtpServer: {ntpServer}",
-                $"Server list: {string.Join(", ", numbered.Select(server => $"{server.Number} = {server.Host}"))}\nNtpServer: {ntpServer}");
+            var list = string.Join(", ", numbered.Select(server => $"{server.Number} = {server.Host}"));
+            var details = Text($"Serverliste: {list}\nNtpServer: {ntpServer}", $"Server list: {list}\nNtpServer: {ntpServer}");
             return written == preferredNumber
                 ? new TimeConfigurationResult(true, Text($"{addresses.Length} Zeitserver übernommen; Standard ist {preferred} (Nummer {preferredNumber}).", $"{addresses.Length} time servers applied; the default is {preferred} (number {preferredNumber})."), details)
                 : new TimeConfigurationResult(false, Text($"Der Standardwert wurde nicht bestätigt (gelesen: {written ?? "–"}).", $"The default value was not confirmed (read: {written ?? "–"})."), details);
