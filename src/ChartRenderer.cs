@@ -112,7 +112,7 @@ internal static class ChartRenderer
         }
     }
 
-    public static void DrawSummary(Graphics graphics, Rectangle bounds, IReadOnlyList<SummaryChartItem> items, string title)
+    public static void DrawSummary(Graphics graphics, Rectangle bounds, IReadOnlyList<SummaryChartItem> items, string title, bool german = true)
     {
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         graphics.Clear(Color.White);
@@ -120,7 +120,7 @@ internal static class ChartRenderer
         using var axisFont = new Font("Segoe UI", 8f);
         using var text = new SolidBrush(Color.FromArgb(45, 55, 62));
         using var grid = new Pen(Color.FromArgb(220, 226, 231));
-        graphics.DrawString("Alle Server · " + title, titleFont, text, 10, 7);
+        graphics.DrawString((german ? "Alle Server · " : "All servers · ") + title, titleFont, text, 10, 7);
         // The left edge is fixed at 205 pixels to leave room for server names, whatever the
         // bounds' left edge is.
         var plot = Rectangle.FromLTRB(205, 38, bounds.Right - 62, bounds.Bottom - 22);

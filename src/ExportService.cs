@@ -91,6 +91,9 @@ public static class ExportService
         // ODF requires "mimetype" to be the first entry and stored uncompressed, so this entry
         // must be written first.
         using (var stream = archive.CreateEntry("mimetype", CompressionLevel.NoCompression).Open()) using (var writer = new StreamWriter(stream, new UTF8Encoding(false))) { writer.Write("application/vnd.oasis.opendocument.spreadsheet"); }
+        // ODF also requires the manifest that lists the package and its content; only one entry can
+        // be open at a time, so it is written before content.xml.
+        using (var stream = archive.CreateEntry("META-INF/manifest.xml", CompressionLevel.Optimal).Open()) using (var writer = new StreamWriter(stream, new UTF8Encoding(false))) { writer.Write("<?xml version=\"1.0\" encoding=\"UTF-8\"?><manifest:manifest xmlns:manifest=\"urn:oasis:names:tc:opendocument:xmlns:manifest:1.0\" manifest:version=\"1.2\"><manifest:file-entry manifest:full-path=\"/\" manifest:version=\"1.2\" manifest:media-type=\"application/vnd.oasis.opendocument.spreadsheet\"/><manifest:file-entry manifest:full-path=\"content.xml\" manifest:media-type=\"text/xml\"/></manifest:manifest>"); }
         using var contentStream = archive.CreateEntry("content.xml", CompressionLevel.Optimal).Open();
         // Using declarations dispose in reverse order, so the XML writer flushes before its entry
         // stream and the archive close.

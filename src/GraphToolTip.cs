@@ -31,7 +31,7 @@ internal sealed class GraphToolTip : IDisposable
             var bounds = Rectangle.Inflate(e.Bounds, -4, -4);
             if (_summary is not null)
             {
-                ChartRenderer.DrawSummary(e.Graphics, bounds, _summary, _title);
+                ChartRenderer.DrawSummary(e.Graphics, bounds, _summary, _title, German);
             }
             else if (_series is not null)
             {

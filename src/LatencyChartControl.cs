@@ -27,6 +27,11 @@ internal sealed class LatencyChartControl : Control
     /// The list is kept by reference and repainted at once; later hit-tests use the same list.
     /// </summary>
     public void SetSeries(IReadOnlyList<ChartSeries> series) { _series = series; Invalidate(); }
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) _hover.Dispose();
+        base.Dispose(disposing);
+    }
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);

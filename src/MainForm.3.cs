@@ -63,6 +63,7 @@ internal sealed partial class MainForm : Form
         {
             _grid.Columns[numericColumn].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
         }
+        var statusFont = new Font(_grid.Font, FontStyle.Bold);
         _grid.CellFormatting += (_, e) =>
         {
             // Column 5 is the status column. It is coloured green when the row meets the
@@ -74,7 +75,7 @@ internal sealed partial class MainForm : Form
             e.CellStyle!.ForeColor = row.IsEligibleFor(_checkCount) ? Color.FromArgb(22, 125, 81)
                 : row.Successful > 0 ? Color.FromArgb(190, 120, 0)
                 : Color.FromArgb(183, 53, 53);
-            e.CellStyle.Font = new Font(_grid.Font, FontStyle.Bold);
+            e.CellStyle.Font = statusFont;
         };
         // The left padding leaves room for the select-all checkbox that PaintSelectAllHeader draws
         // over the header.

@@ -205,7 +205,7 @@ internal sealed partial class MainForm : Form
     /// Escape cancels a test only while busy. Every other shortcut needs Ctrl, and only keys that
     /// were handled have their key press suppressed.
     /// </summary>
-    private async void MainForm_KeyDown(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Escape && _busy) { CancelActiveTest(); e.SuppressKeyPress = true; return; } if (!e.Control) return; if (e.KeyCode is Keys.D1 or Keys.NumPad1) _views.SelectedIndex = 0; else if (e.KeyCode is Keys.D2 or Keys.NumPad2) _views.SelectedIndex = 1; else if (e.KeyCode is Keys.D3 or Keys.NumPad3) _views.SelectedIndex = 2; else if (e.KeyCode == Keys.B) ToggleOptimalWidths(); else if (e.KeyCode == Keys.D) await ToggleContinuousCheckAsync(); else if (e.Shift && e.KeyCode == Keys.A) ShowAllColumns(); else return; e.SuppressKeyPress = true; }
+    private async void MainForm_KeyDown(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Escape && _busy) { CancelActiveTest(); e.SuppressKeyPress = true; return; } if (!e.Control) return; if (e.KeyCode is Keys.D1 or Keys.NumPad1) _views.SelectedIndex = 0; else if (e.KeyCode is Keys.D2 or Keys.NumPad2) _views.SelectedIndex = 1; else if (e.KeyCode is Keys.D3 or Keys.NumPad3) _views.SelectedIndex = 2; else if (e.KeyCode == Keys.B) ToggleOptimalWidths(); else if (e.KeyCode == Keys.D) { e.SuppressKeyPress = true; await ToggleContinuousCheckAsync(); } else if (e.Shift && e.KeyCode == Keys.A) ShowAllColumns(); else return; e.SuppressKeyPress = true; }
 
     private void SortRows(int columnIndex)
     {

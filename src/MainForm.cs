@@ -415,8 +415,10 @@ internal sealed partial class MainForm : Form
             var imported = RunArchiveService.Import(dialog.FileName);
             // The selector is refreshed first and LoadRun is called after it; the refresh flag
             // blocks the selection event, so the run is loaded only once, by the explicit call.
+            // During a running test the run is only saved, so archived data never replaces live
+            // measurements.
             RefreshRunSelector(imported.Path);
-            LoadRun(imported.Run, announce: true);
+            if (!_busy) LoadRun(imported.Run, announce: true);
         }
         catch (Exception ex)
         {

@@ -26,7 +26,8 @@ public static class RunArchiveService
     {
         if (!Directory.Exists(RunsDirectory)) return Array.Empty<TestRunSummary>();
         var items = new List<TestRunSummary>();
-        foreach (string path in Directory.EnumerateFiles(RunsDirectory, "*.json").OrderByDescending(File.GetLastWriteTimeUtc))
+        // The active monitor state shares the folder but is no completed run, so it is not listed.
+        foreach (string path in Directory.EnumerateFiles(RunsDirectory, "*.json").Where(path => !string.Equals(path, ActiveMonitorPath, StringComparison.OrdinalIgnoreCase)).OrderByDescending(File.GetLastWriteTimeUtc))
         {
             // Files that fail to read or validate are skipped, so one damaged file does not hide
             // the other runs.

@@ -82,6 +82,7 @@ public sealed class WindowJobTests
             Invoke(ui.Row("time.google.com"), "set_Use", false);
             ui.Click("_monitorButton", waitWhileBusy: false);
             ui.PumpUntil(() => File.Exists(RunArchiveService.ActiveMonitorPath));
+            Assert.DoesNotContain(SavedRuns(), run => run.Id == "active-monitor");
             ui.Call("RestoreFromTray");
             ui.Window.Close();
             Assert.False(ui.Window.IsDisposed);
