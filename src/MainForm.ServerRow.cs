@@ -9,9 +9,47 @@ internal sealed partial class MainForm : Form
     /// One table row: a server with its samples, one round-trip time in milliseconds per request
     /// and null for a failed request, and the statistics and texts the grid shows.
     /// </summary>
-    private sealed partial class ServerRow
+    private sealed class ServerRow : INotifyPropertyChanged
     {
+        private bool _use;
+        private int? _stratum;
+        private bool _german;
+        private readonly string _source;
+        private readonly string _compatibility;
+        private readonly bool _registry;
+        private readonly List<double?> _samples = [];
         private bool _measuring;
+
+        public string ServerTime { get; private set; } = "–";
+
+        /// <summary>
+        /// Statistics start empty: zero counts and no minimum, median, mean or maximum.
+        /// </summary>
+        public LatencySummary Statistics { get; private set; } = new(0, 0, null, null, null, null);
+
+        public ServerRow(string server, string source, bool registry, string compatibility, bool selected, bool german)
+        {
+            Server = server;
+            _source = source;
+            _registry = registry;
+            _compatibility = compatibility;
+            _use = selected;
+            _german = german;
+            Status = german ? "Noch nicht geprüft" : "Not tested yet";
+        }
+
+        public bool Use
+        {
+            get => _use;
+            set
+            {
+                _use = value;
+                // The change is raised even when the value has not changed.
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Use"));
+            }
+        }
+
+        public string Server { get; }
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
