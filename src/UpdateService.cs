@@ -66,13 +66,13 @@ public sealed class UpdateService
                 : WebsiteUrl;
             // A missing value defaults to 90 and is clamped to 1..365, so 0 becomes 1 and 500
             // becomes 365.
-            var gradeDays = Math.Clamp(manifest.MandatoryAfterDays ?? 90, 1, 365);
+            var graceDays = Math.Clamp(manifest.MandatoryAfterDays ?? 90, 1, 365);
             return new UpdateCheckResult(
                 Success: true,
                 UpdateAvailable: UpdatePolicy.CompareVersions(manifest.Version, CurrentVersion) > 0,
                 LatestVersion: manifest.Version,
                 WebsiteUrl: websiteUrl,
-                GraceDays: gradeDays,
+                GraceDays: graceDays,
                 Error: null);
         }
         catch (Exception exception) when (
