@@ -78,7 +78,7 @@ internal sealed partial class MainForm : Form {
 	private void SaveMonitorSnapshot(bool cancelled) {
 		if (_monitorRows.Length == 0) return;
 		try {
-			RunArchiveService.SaveActiveMonitor(new TestRunArchive("zensatra.windows-timeserver.test-run.v1", "active-monitor", _monitorStarted, DateTime.Now, cancelled, true, Math.Max(1, _monitorRows.Select(row => row.Attempts).DefaultIfEmpty(1).Max()), _settings.MonitorIntervalSeconds, _region.CountryName + " (" + _region.CountryCode + ")", _monitorRows.Select(row => row.ToArchive()).ToArray()));
+			RunArchiveService.SaveActiveMonitor(new TestRunArchive(RunArchiveService.Schema, "active-monitor", _monitorStarted, DateTime.Now, cancelled, true, Math.Max(1, _monitorRows.Select(row => row.Attempts).DefaultIfEmpty(1).Max()), _settings.MonitorIntervalSeconds, _region.CountryName + " (" + _region.CountryCode + ")", _monitorRows.Select(row => row.ToArchive()).ToArray()));
 		} catch {}
 	}
 	private void CancelActiveTest() {
@@ -165,7 +165,7 @@ internal sealed partial class MainForm : Form {
 		var host = HostNormalizer.ExtractHosts([_customServer.Text]).SingleOrDefault();
 		if (host == null) { MessageBox.Show(T("Bitte geben Sie einen gültigen Hostnamen oder eine IP-Adresse ein.", "Enter a valid host name or IP address."), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 		if (AllRows().Any(row => string.Equals(row.Server, host, StringComparison.OrdinalIgnoreCase))) { UpdateStatus(T($"{host} ist bereits in der Liste.", $"{host} is already in the list.")); return; }
-		var row = new ServerRow(host, "Manuell hinzugefügt", false, "Standard-NTP", true, _settings.German);
+		var row = new ServerRow(host, "Manuell hinzugefügt", false, RegionalServerCatalog.StandardNtp, true, _settings.German);
 		_rows.Add(row);
 		_settings.CustomServers.Add(host);
 		_settings.CustomServers = _settings.CustomServers.Distinct(StringComparer.OrdinalIgnoreCase).ToList();

@@ -198,7 +198,7 @@ internal sealed partial class MainForm : Form
         var knownHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var definitions = _configuration.ReadConfiguredServers()
             .Concat(RegionalServerCatalog.GetSuggestions(_region))
-            .Concat(_settings.CustomServers.Select(host => new TimeServerDefinition(host, "Manuell hinzugefügt", false, true, "Standard-NTP", false)));
+            .Concat(_settings.CustomServers.Select(host => new TimeServerDefinition(host, "Manuell hinzugefügt", false, true, RegionalServerCatalog.StandardNtp, false)));
         foreach (var definition in definitions)
         {
             // Hosts are compared without regard to case, and the first definition wins. Registry
@@ -210,7 +210,7 @@ internal sealed partial class MainForm : Form
             // Every host under google.com is marked as leap smear, whatever its definition says,
             // so that it is not mixed with standard NTP servers.
             var compatibility = definition.Host.EndsWith(".google.com", StringComparison.OrdinalIgnoreCase)
-                ? "Leap Smear – nur allein verwenden" : definition.Compatibility;
+                ? RegionalServerCatalog.LeapSmear : definition.Compatibility;
             _rows.Add(new ServerRow(definition.Host, definition.Source,
                 definition.IsConfigured, compatibility, definition.IsConfigured || definition.DefaultSelected, _settings.German));
         }

@@ -143,7 +143,7 @@ internal sealed partial class MainForm : Form
         // A stored version that is empty or not newer than the running 1.9.2 never blocks
         // anything, e.g. after the user has installed the update.
         if (string.IsNullOrWhiteSpace(_settings.UpdateAvailableVersion)
-            || UpdatePolicy.CompareVersions(_settings.UpdateAvailableVersion, "1.9.2") <= 0)
+            || UpdatePolicy.CompareVersions(_settings.UpdateAvailableVersion, UpdateService.CurrentVersion) <= 0)
         {
             SetUpdateRequired(false);
             return;
@@ -353,7 +353,7 @@ internal sealed partial class MainForm : Form
         try
         {
             var archive = new TestRunArchive(
-                "zensatra.windows-timeserver.test-run.v1",
+                RunArchiveService.Schema,
                 Guid.NewGuid().ToString("N"),
                 startedAt,
                 DateTime.Now,
