@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using Timeserver.Core;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 namespace Timeserver.App;
 internal sealed partial class MainForm : Form {
 	private async Task ToggleMonitorAsync() {
@@ -163,7 +162,7 @@ internal sealed partial class MainForm : Form {
 	}
 	private void AddCustomServer() {
 		var host = HostNormalizer.ExtractHosts([_customServer.Text]).SingleOrDefault();
-		if (host == null) { MessageBox.Show(T("Bitte geben Sie einen gültigen Hostnamen oder eine IP-Adresse ein.", "Enter a valid host name or IP address."), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+		if (host == null) { MessageBox.Show(T("Bitte geben Sie einen gültigen Hostnamen oder eine IP-Adresse ein.", "Enter a valid host name or IP address."), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 		if (AllRows().Any(row => string.Equals(row.Server, host, StringComparison.OrdinalIgnoreCase))) { UpdateStatus(T($"{host} ist bereits in der Liste.", $"{host} is already in the list.")); return; }
 		var row = new ServerRow(host, "Manuell hinzugefügt", false, RegionalServerCatalog.StandardNtp, true, _settings.German);
 		_rows.Add(row);
@@ -216,5 +215,5 @@ internal sealed partial class MainForm : Form {
 		try {
 			if (saveFormat == "HTML") { var reportData = _rows.Select((row, index) => row.ToReportData(ChartColors.ForIndex(index))).ToArray(); File.WriteAllText(dialog.FileName, HtmlReportService.Build(reportData, T($"Windows-Region: {_region.CountryName} ({_region.CountryCode})", $"Windows region: {_region.CountryName} ({_region.CountryCode})"), _settings.German), new UTF8Encoding(false)); } else ExportService.Write(dialog.FileName, saveFormat, _rows.Select(row => row.Export()).ToArray(), _settings.German);
 			UpdateStatus(T("Export geschrieben: " + dialog.FileName, "Export written: " + dialog.FileName));
-		} catch (Exception exception) { MessageBox.Show(T("Der Export konnte nicht geschrieben werden.\n\n" + exception.Message, "The export could not be written.\n\n" + exception.Message), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+		} catch (Exception exception) { MessageBox.Show(T("Der Export konnte nicht geschrieben werden.\n\n" + exception.Message, "The export could not be written.\n\n" + exception.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
 	} }

@@ -1,4 +1,4 @@
-using System.ComponentModel;
+using System.Windows.Forms.VisualStyles;
 using Timeserver.Core;
 
 namespace Timeserver.App;
@@ -145,9 +145,9 @@ internal sealed partial class MainForm : Form
         // stops the default painting from overwriting it.
         e.Paint(e.CellBounds, DataGridViewPaintParts.All);
         var selected = _rows.Count(row => row.Use);
-        var state = selected == 0 ? System.Windows.Forms.VisualStyles.CheckBoxState.UncheckedNormal
-            : selected == _rows.Count ? System.Windows.Forms.VisualStyles.CheckBoxState.CheckedNormal
-            : System.Windows.Forms.VisualStyles.CheckBoxState.MixedNormal;
+        var state = selected == 0 ? CheckBoxState.UncheckedNormal
+            : selected == _rows.Count ? CheckBoxState.CheckedNormal
+            : CheckBoxState.MixedNormal;
         var graphics = e.Graphics;
         if (graphics is null)
         {

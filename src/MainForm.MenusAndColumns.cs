@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Text;
+using Microsoft.Win32;
 using Timeserver.Core;
 
 namespace Timeserver.App;
@@ -22,8 +26,8 @@ internal sealed partial class MainForm : Form
         // SVG is rebuilt from row data, with each row coloured by its list index, rather than
         // taken from the bitmap. It is written as UTF-8 without a byte order mark.
         if (format == "SVG")
-            File.WriteAllText(dialog.FileName, HtmlReportService.BuildCombinedSvg(_rows.Select((row, index) => row.ToReportData(ChartColors.ForIndex(index))).ToArray(), _settings.German), new System.Text.UTF8Encoding(false));
-        else bitmap.Save(dialog.FileName, format == "PNG" ? System.Drawing.Imaging.ImageFormat.Png : format == "JPG" ? System.Drawing.Imaging.ImageFormat.Jpeg : System.Drawing.Imaging.ImageFormat.Bmp);
+            File.WriteAllText(dialog.FileName, HtmlReportService.BuildCombinedSvg(_rows.Select((row, index) => row.ToReportData(ChartColors.ForIndex(index))).ToArray(), _settings.German), new UTF8Encoding(false));
+        else bitmap.Save(dialog.FileName, format == "PNG" ? ImageFormat.Png : format == "JPG" ? ImageFormat.Jpeg : ImageFormat.Bmp);
         UpdateStatus(T("Gesamtgrafik geschrieben: " + dialog.FileName, "Combined chart written: " + dialog.FileName));
     }
 
@@ -57,10 +61,10 @@ internal sealed partial class MainForm : Form
         // Regedit opens at the key stored in its LastKey value under HKCU, so the target is
         // written there before regedit is launched. CreateSubKey creates that key if it is
         // missing.
-        using var regedit = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Applets\Regedit");
-        regedit?.SetValue("LastKey", @"Computer\HKEY_LOCAL_MACHINE\" + relativePath, Microsoft.Win32.RegistryValueKind.String);
+        using var regedit = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Applets\Regedit");
+        regedit?.SetValue("LastKey", @"Computer\HKEY_LOCAL_MACHINE\" + relativePath, RegistryValueKind.String);
         // UseShellExecute lets the shell handle regedit's elevation prompt.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("regedit.exe") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("regedit.exe") { UseShellExecute = true });
     }
 
     private void ShowInformation()
@@ -68,9 +72,9 @@ internal sealed partial class MainForm : Form
         using var dialog = new Form { Text = "Info", Icon = Icon, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ClientSize = new Size(540, 270), Font = Font };
         var text = new Label { Text = T("Windows-Zeitserver 1.9.2\n\nEinstellbare Prüfungen und Serveranzahl, Abbruchknopf, Dauerstatistik, Grafiken, zweisprachige WebView2-Berichtsvorschau, tägliche Updatekontrolle und sichere Windows-Konfiguration.\n\nAnbieter: Alnelix Rentalix · Projekt: Zensatra Software", "Windows Timeserver 1.9.2\n\nConfigurable checks and server count, cancel button, continuous statistics, charts, bilingual WebView2 report, daily update checks and safe Windows configuration.\n\nProvider: Alnelix Rentalix · Project: Zensatra Software"), AutoSize = false, Location = new Point(24, 22), Size = new Size(490, 125) };
         var email = new LinkLabel { Text = "info@timeserver-vendor.example", AutoSize = true, Location = new Point(24, 158) };
-        email.LinkClicked += (_, _) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:" + email.Text) { UseShellExecute = true });
+        email.LinkClicked += (_, _) => Process.Start(new ProcessStartInfo("mailto:" + email.Text) { UseShellExecute = true });
         var website = new LinkLabel { Text = "https://www.timeserver-vendor.example/software/", AutoSize = true, Location = new Point(24, 188) };
-        website.LinkClicked += (_, _) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(website.Text) { UseShellExecute = true });
+        website.LinkClicked += (_, _) => Process.Start(new ProcessStartInfo(website.Text) { UseShellExecute = true });
         var close = new Button { Text = T("Schließen", "Close"), DialogResult = DialogResult.OK, AutoSize = true, Location = new Point(430, 222) };
         dialog.Controls.AddRange([text, email, website, close]);
         dialog.AcceptButton = close;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.Security.Cryptography;
 
 namespace Timeserver.App;
 
@@ -98,7 +97,7 @@ internal sealed partial class MainForm : Form
             _settings.Save();
             ApplyRememberedUpdateState(notify: false);
             if (manual)
-                System.Windows.Forms.MessageBox.Show(T("Die Updateprüfung ist derzeit nicht erreichbar. Die App bleibt nutzbar; ein Netzwerkfehler startet keine Aktualisierungsfrist.", "The update check is currently unavailable. The app remains usable; a network failure does not start an update grace period."), T("Updateprüfung", "Update check"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(T("Die Updateprüfung ist derzeit nicht erreichbar. Die App bleibt nutzbar; ein Netzwerkfehler startet keine Aktualisierungsfrist.", "The update check is currently unavailable. The app remains usable; a network failure does not start an update grace period."), T("Updateprüfung", "Update check"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -112,7 +111,7 @@ internal sealed partial class MainForm : Form
             SetUpdateRequired(false);
             UpdateStatus(T("Die installierte Version ist aktuell.", "The installed version is up to date."));
             if (manual)
-                System.Windows.Forms.MessageBox.Show(T("Windows-Zeitserver 1.9.2 ist aktuell.", "Windows Timeserver 1.9.2 is up to date."), T("Updateprüfung", "Update check"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(T("Windows-Zeitserver 1.9.2 ist aktuell.", "Windows Timeserver 1.9.2 is up to date."), T("Updateprüfung", "Update check"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
 
@@ -168,7 +167,7 @@ internal sealed partial class MainForm : Form
         UpdateStatus(message);
         if (!notify) return;
 
-        var open = System.Windows.Forms.MessageBox.Show(
+        var open = MessageBox.Show(
             message + "\n\n" + T("Downloadseite jetzt öffnen?", "Open the download page now?"),
             T("Update verfügbar", "Update available"),
             MessageBoxButtons.YesNo,
@@ -372,7 +371,7 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            System.Windows.Forms.MessageBox.Show(T("Der Prüflauf konnte nicht automatisch gespeichert werden.\n\n" + ex.Message, "The test run could not be saved automatically.\n\n" + ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(T("Der Prüflauf konnte nicht automatisch gespeichert werden.\n\n" + ex.Message, "The test run could not be saved automatically.\n\n" + ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 
@@ -380,7 +379,7 @@ internal sealed partial class MainForm : Form
     {
         if (_currentArchive == null)
         {
-            System.Windows.Forms.MessageBox.Show(T("Es ist noch kein gespeicherter Prüflauf geladen.", "No saved test run is currently loaded."), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(T("Es ist noch kein gespeicherter Prüflauf geladen.", "No saved test run is currently loaded."), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
 
@@ -398,7 +397,7 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            System.Windows.Forms.MessageBox.Show(T("Der Prüflauf konnte nicht exportiert werden.\n\n" + ex.Message, "The test run could not be exported.\n\n" + ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(T("Der Prüflauf konnte nicht exportiert werden.\n\n" + ex.Message, "The test run could not be exported.\n\n" + ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
@@ -422,7 +421,7 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            System.Windows.Forms.MessageBox.Show(T("Der Prüflauf konnte nicht importiert werden.\n\n" + ex.Message, "The test run could not be imported.\n\n" + ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(T("Der Prüflauf konnte nicht importiert werden.\n\n" + ex.Message, "The test run could not be imported.\n\n" + ex.Message), Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

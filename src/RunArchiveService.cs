@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 
 namespace Timeserver.App;
@@ -18,7 +19,7 @@ public static class RunArchiveService
         // The file name begins with the completion time down to milliseconds and ends with the run
         // id, so two runs finished in the same second still get different names.
         string path = Path.Combine(RunsDirectory, $"run-{validated.CompletedAt:yyyyMMdd-HHmmss-fff}-{validated.Id}.json");
-        File.WriteAllText(path, JsonSerializer.Serialize(validated, JsonOptions), new System.Text.UTF8Encoding(false));
+        File.WriteAllText(path, JsonSerializer.Serialize(validated, JsonOptions), new UTF8Encoding(false));
         return new TestRunSummary(path, validated);
     }
 
@@ -47,7 +48,7 @@ public static class RunArchiveService
     /// sorts as the newest run.
     /// </summary>
     public static TestRunSummary Import(string sourcePath) => Save(Load(sourcePath) with { Id = Guid.NewGuid().ToString("N"), CompletedAt = DateTime.Now });
-    public static void Export(TestRunArchive run, string path) => File.WriteAllText(path, JsonSerializer.Serialize(Validate(run), JsonOptions), new System.Text.UTF8Encoding(false));
+    public static void Export(TestRunArchive run, string path) => File.WriteAllText(path, JsonSerializer.Serialize(Validate(run), JsonOptions), new UTF8Encoding(false));
 
     /// <summary>Speichert den aktuellen Monitorzustand über eine temporäre Datei, die anschließend an ihren Platz verschoben wird.</summary>
     public static void SaveActiveMonitor(TestRunArchive run)
