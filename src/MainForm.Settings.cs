@@ -223,10 +223,10 @@ internal sealed partial class MainForm : Form
         var intervalLabel = new Label { Text = T("Basisintervall in Sekunden:", "Base interval in seconds:"), AutoSize = true, Location = new Point(18, 88) };
         var interval = new NumericUpDown { Minimum = 1, Maximum = 604_800, Value = _settings.MonitorIntervalSeconds, Location = new Point(22, 114), Width = 140 };
         var intervalNote = new Label { AutoSize = true, MaximumSize = new Size(370, 45), ForeColor = Color.DimGray, Location = new Point(180, 112) };
-        // Indices 0 (prime) and 4 (random 200–400 seconds) choose their own intervals, so the base
+        // Prime and random 200–400 seconds choose their own intervals, so the base
         // interval is disabled for them; the same check runs again below to set the initial state.
-        mode.SelectedIndexChanged += (_, _) => { interval.Enabled = mode.SelectedIndex != 0 && mode.SelectedIndex != 4; intervalNote.Text = interval.Enabled ? "" : T("Das Basisintervall wird bei dieser Methode nicht verwendet.", "The base interval is not used with this method."); };
-        interval.Enabled = mode.SelectedIndex != 0 && mode.SelectedIndex != 4; intervalNote.Text = interval.Enabled ? "" : T("Das Basisintervall wird bei dieser Methode nicht verwendet.", "The base interval is not used with this method.");
+        mode.SelectedIndexChanged += (_, _) => { interval.Enabled = mode.SelectedIndex != (int)MonitorIntervalMode.Prime && mode.SelectedIndex != (int)MonitorIntervalMode.RandomTwoToFourHundredSeconds; intervalNote.Text = interval.Enabled ? "" : T("Das Basisintervall wird bei dieser Methode nicht verwendet.", "The base interval is not used with this method."); };
+        interval.Enabled = mode.SelectedIndex != (int)MonitorIntervalMode.Prime && mode.SelectedIndex != (int)MonitorIntervalMode.RandomTwoToFourHundredSeconds; intervalNote.Text = interval.Enabled ? "" : T("Das Basisintervall wird bei dieser Methode nicht verwendet.", "The base interval is not used with this method.");
         var maxLabel = new Label { Text = T("Höchste Anzahl der Prüfungen je Server:", "Maximum checks per server:"), AutoSize = true, Location = new Point(18, 172) };
         var maxChecks = new NumericUpDown { Minimum = 1, Maximum = 1_000_000, Value = _settings.MonitorMaxChecks, Location = new Point(22, 198), Width = 140, ThousandsSeparator = true };
         var note = new Label { Text = T("Jede fertige Runde wird absturzsicher gespeichert.", "Every completed round is saved for crash recovery."), AutoSize = true, ForeColor = Color.DimGray, Location = new Point(18, 240) };
