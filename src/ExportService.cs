@@ -65,7 +65,7 @@ public static class ExportService
     private static void WriteJson(string path, string[] headers, IReadOnlyList<string[]> rows)
     {
         // Headers become dictionary keys, so they must stay unique or ToDictionary throws.
-        var objects = rows.Select(row => headers.Select((header, index) => (header, row[index])).ToDictionary(item => item.header, item => item.Item2)).ToArray();
+        var objects = rows.Select(row => headers.Select((header, index) => (header, value: row[index])).ToDictionary(item => item.header, item => item.value)).ToArray();
         File.WriteAllText(path, JsonSerializer.Serialize(objects, new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
     }
 

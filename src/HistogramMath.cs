@@ -16,7 +16,7 @@ public static class HistogramMath
         double magnitude = Math.Pow(10, Math.Floor(Math.Log10(rawWidth)));
         double fraction = rawWidth / magnitude;
         // Round the width up to 1, 2 or 5 times a power of ten, e.g. 37 becomes 50.
-        double width = ((fraction <= 1 ? 1 : fraction <= 2 ? 2 : fraction <= 5 ? 5 : 10) * magnitude);
+        double width = (fraction <= 1 ? 1 : fraction <= 2 ? 2 : fraction <= 5 ? 5 : 10) * magnitude;
         double lower = Math.Floor(values[0] / width) * width;
         int binCount = Math.Max(1, (int)Math.Floor((values[^1] - lower) / width) + 1);
         var counts = new int[binCount];
