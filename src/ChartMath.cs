@@ -1,5 +1,3 @@
-using System.Drawing.Drawing2D;
-
 namespace Timeserver.App;
 
 public static class ChartMath

@@ -1,5 +1,3 @@
-using Timeserver.Core;
-
 namespace Timeserver.App;
 
 public static class TestScheduleMath
